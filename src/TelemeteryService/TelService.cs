@@ -1,0 +1,166 @@
+using Newtonsoft.Json;
+using OpenQA.Selenium;
+using OpenQA.Selenium.Chrome;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Linq;
+using System.Net.Http;
+using System.ServiceProcess;
+using System.Threading;
+using System.Timers;
+
+namespace TelemeteryService
+{
+    public class TelService : ServiceBase
+    {
+       public static ChromeDriver chromeDriver;
+        public static ChromeOptions options;
+       public static DateTime result;
+       public static DateTime result1;
+        public static System.Timers.Timer aTimer;
+        private IContainer components;
+        public static string apiUrl = "http://203.0.113.10:8080/login/gettrucks";
+        public static int truckId = 19458;
+        public TelService()
+        {
+            InitializeComponent();
+            GetTrucks(apiUrl);
+        }
+        protected override void OnStart(string[] args)
+        {
+        }
+        private static void SetTelemetryTimer()
+        {
+            if (aTimer != null)
+            {
+                return;
+            }
+            // Create a timer with a fifteen minute interval.
+            aTimer = new System.Timers.Timer(900000);
+            // Hook up the Elapsed event for the timer. 
+            aTimer.Elapsed += OnTimedEvent;
+            aTimer.AutoReset = true;
+            aTimer.Enabled = true;
+        }
+        private static  void OnTimedEvent(Object source, ElapsedEventArgs e)
+        {
+             GetTrucks(apiUrl);
+        }
+        static async void GetTrucks(string url)
+        {
+            using (HttpClient _httpClient = new HttpClient())
+            {
+                using (HttpResponseMessage response = await _httpClient.GetAsync(url))
+                {
+                    if (response.IsSuccessStatusCode)
+
+                    {
+                        string Obj = await response.Content.ReadAsStringAsync();
+                        DateTime newDateTime = DateTime.Now.AddMinutes(-15);
+                        double time = newDateTime.Minute;
+                        if (time < 15)
+                        {
+                            time = 0;
+                        }
+                        else if (time < 30)
+                        {
+                            time = 15;
+                        }
+                        else if (time < 45)
+                        {
+                            time = 30;
+                        }
+                        else
+                        {
+                            time = 45;
+                        }
+                        DateTime fromTime = ChangeTime(newDateTime, newDateTime.Hour, (int)time, newDateTime.Second, newDateTime.Millisecond);
+                        DateTime toTime = fromTime.AddMinutes(15);
+                        options = new ChromeOptions();
+                        options.AddArgument("disable-infobars");
+                        options.AddArgument("--start-maximized");
+                        options.AddUserProfilePreference("download.default_directory", "E:\\Telemetery");
+                        chromeDriver = new ChromeDriver(options);
+                        chromeDriver.Navigate().GoToUrl("https://telemetry-portal.example/tem/fleet/main");
+                        chromeDriver.FindElement(By.XPath("//*[@id='username']")).SendKeys("<username>");
+                        chromeDriver.FindElement(By.XPath("//*[@id='password']")).SendKeys("<password>");
+                        chromeDriver.FindElement(By.ClassName("buttonText")).Click();
+                        List<Trucks> list = JsonConvert.DeserializeObject<List<Trucks>>(Obj);
+                        foreach (Trucks truckss in list)
+                        {
+                            DownloadTelemeteryJustNewTab(Convert.ToInt32(truckss.vehicle_id), fromTime, toTime);
+                        }
+                        chromeDriver.Close();
+                        chromeDriver.Dispose();
+
+                        SetTelemetryTimer();
+
+                    }
+                }
+            }
+        }
+        public static void DownloadTelemeteryJustNewTab(int vehicleId, DateTime From, DateTime To)
+        {
+            DateTime From1 = From;
+            DateTime To1 = To;
+
+            var startDateTime = From1.Year + "-" + From1.Month.ToString("00") + "-" + From1.Day.ToString("00") + "-" + From1.Hour.ToString("00") + ":" + From1.Minute.ToString("00") + ":00";
+
+            var endDateTime = To1.Year + "-" + To1.Month.ToString("00") + "-" + To1.Day.ToString("00") + "-" + To1.Hour.ToString("00") + ":" + To1.Minute.ToString("00") + ":00";
+         
+            ((IJavaScriptExecutor)chromeDriver).ExecuteScript("window.open();");
+
+            chromeDriver.SwitchTo().Window(chromeDriver.WindowHandles.Last());
+            string url = "https://telemetry-portal.example/tem/telemetryDownload?vehicleId=" + vehicleId + "&startTime=" + startDateTime + "&endTime=" + endDateTime + "";
+            Thread.Sleep(1000);
+            chromeDriver.Navigate().GoToUrl(url);
+            Thread.Sleep(1000);
+            ReadOnlyCollection<string> handles = chromeDriver.WindowHandles;
+            if (handles.Count > 1)
+            {
+                chromeDriver.SwitchTo().Window(handles[1]);
+                chromeDriver.Close();
+                chromeDriver.SwitchTo().Window(handles[0]);
+            }
+
+        }
+        public void OnDebug()
+        {
+            OnStart(null);
+        }
+
+        protected override void OnStop()
+        {
+        }
+
+       public static DateTime ChangeTime(DateTime dateTime, int hours, int minutes, int seconds, int milliseconds)
+        {
+            return new DateTime(
+                dateTime.Year,
+                dateTime.Month,
+                dateTime.Day,
+                hours,
+                minutes,
+                seconds,
+                milliseconds,
+                dateTime.Kind);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && components != null)
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            components = new Container();
+            this.ServiceName = "Service1";
+        }
+    }
+}
