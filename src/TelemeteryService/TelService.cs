@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Configuration;
 using System.Linq;
 using System.Net.Http;
 using System.ServiceProcess;
@@ -21,7 +22,11 @@ namespace TelemeteryService
        public static DateTime result1;
         public static System.Timers.Timer aTimer;
         private IContainer components;
-        public static string apiUrl = "http://203.0.113.10:8080/login/gettrucks";
+        public static string apiUrl = ConfigurationManager.AppSettings["apiUrl"];
+        public static string portalUrl = ConfigurationManager.AppSettings["portalUrl"];
+        public static string userName = ConfigurationManager.AppSettings["userName"];
+        public static string password = ConfigurationManager.AppSettings["password"];
+        public static string downloadFolder = ConfigurationManager.AppSettings["downloadFolder"];
         public static int truckId = 19458;
         public TelService()
         {
@@ -81,11 +86,11 @@ namespace TelemeteryService
                         options = new ChromeOptions();
                         options.AddArgument("disable-infobars");
                         options.AddArgument("--start-maximized");
-                        options.AddUserProfilePreference("download.default_directory", "E:\\Telemetery");
+                        options.AddUserProfilePreference("download.default_directory", downloadFolder);
                         chromeDriver = new ChromeDriver(options);
-                        chromeDriver.Navigate().GoToUrl("https://telemetry-portal.example/tem/fleet/main");
-                        chromeDriver.FindElement(By.XPath("//*[@id='username']")).SendKeys("<username>");
-                        chromeDriver.FindElement(By.XPath("//*[@id='password']")).SendKeys("<password>");
+                        chromeDriver.Navigate().GoToUrl(portalUrl + "/fleet/main");
+                        chromeDriver.FindElement(By.XPath("//*[@id='username']")).SendKeys(userName);
+                        chromeDriver.FindElement(By.XPath("//*[@id='password']")).SendKeys(password);
                         chromeDriver.FindElement(By.ClassName("buttonText")).Click();
                         List<Trucks> list = JsonConvert.DeserializeObject<List<Trucks>>(Obj);
                         foreach (Trucks truckss in list)
@@ -113,7 +118,7 @@ namespace TelemeteryService
             ((IJavaScriptExecutor)chromeDriver).ExecuteScript("window.open();");
 
             chromeDriver.SwitchTo().Window(chromeDriver.WindowHandles.Last());
-            string url = "https://telemetry-portal.example/tem/telemetryDownload?vehicleId=" + vehicleId + "&startTime=" + startDateTime + "&endTime=" + endDateTime + "";
+            string url = portalUrl + "/telemetryDownload?vehicleId=" + vehicleId + "&startTime=" + startDateTime + "&endTime=" + endDateTime + "";
             Thread.Sleep(1000);
             chromeDriver.Navigate().GoToUrl(url);
             Thread.Sleep(1000);
