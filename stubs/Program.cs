@@ -48,9 +48,9 @@ namespace Stub
                 {
                     string vehicleId = request.QueryString["vehicleId"];
                     string start = request.QueryString["startTime"];
-                    DateTime from = DateTime.ParseExact(start, "yyyy-MM-dd-HH:mm:ss", CultureInfo.InvariantCulture);
-                    DateTime to = DateTime.ParseExact(request.QueryString["endTime"], "yyyy-MM-dd-HH:mm:ss", CultureInfo.InvariantCulture);
-                    body = string.Concat(File.ReadLines(args[4]).Select(line => line.Split(',')).Where(row => row[0] == vehicleId && DateTime.Parse(row[1]) >= from && DateTime.Parse(row[1]) < to).Select(row => string.Join(",", row) + "\n"));
+                    DateTime startTime = DateTime.ParseExact(start, "yyyy-MM-dd-HH:mm:ss", CultureInfo.InvariantCulture);
+                    DateTime endTime = DateTime.ParseExact(request.QueryString["endTime"], "yyyy-MM-dd-HH:mm:ss", CultureInfo.InvariantCulture);
+                    body = string.Concat(from line in File.ReadLines(args[4]) let row = line.Split(',') let time = DateTime.Parse(row[1]) where row[0] == vehicleId && time >= startTime && time < endTime select line + "\n");
                     response.ContentType = "text/csv";
                     response.AppendHeader("Content-Disposition", "attachment; filename=telemetry-" + vehicleId + "-" + start.Replace(":", "") + ".csv");
                 }
