@@ -55,56 +55,62 @@ namespace TelemeteryService
         }
         static async void GetTrucks(string url)
         {
-            using (HttpClient _httpClient = new HttpClient())
+            try
             {
-                using (HttpResponseMessage response = await _httpClient.GetAsync(url))
+                using (HttpClient _httpClient = new HttpClient())
                 {
-                    if (response.IsSuccessStatusCode)
-
+                    using (HttpResponseMessage response = await _httpClient.GetAsync(url))
                     {
-                        string Obj = await response.Content.ReadAsStringAsync();
-                        DateTime newDateTime = DateTime.Now.AddMinutes(-15);
-                        double time = newDateTime.Minute;
-                        if (time < 15)
-                        {
-                            time = 0;
-                        }
-                        else if (time < 30)
-                        {
-                            time = 15;
-                        }
-                        else if (time < 45)
-                        {
-                            time = 30;
-                        }
-                        else
-                        {
-                            time = 45;
-                        }
-                        DateTime fromTime = ChangeTime(newDateTime, newDateTime.Hour, (int)time, newDateTime.Second, newDateTime.Millisecond);
-                        DateTime toTime = fromTime.AddMinutes(15);
-                        options = new ChromeOptions();
-                        options.AddArgument("disable-infobars");
-                        options.AddArgument("--start-maximized");
-                        options.AddUserProfilePreference("download.default_directory", downloadFolder);
-                        chromeDriver = new ChromeDriver(options);
-                        chromeDriver.Navigate().GoToUrl(portalUrl + "/fleet/main");
-                        chromeDriver.FindElement(By.XPath("//*[@id='username']")).SendKeys(userName);
-                        chromeDriver.FindElement(By.XPath("//*[@id='password']")).SendKeys(password);
-                        chromeDriver.FindElement(By.ClassName("buttonText")).Click();
-                        List<Trucks> list = JsonConvert.DeserializeObject<List<Trucks>>(Obj);
-                        foreach (Trucks truckss in list)
-                        {
-                            DownloadTelemeteryJustNewTab(Convert.ToInt32(truckss.vehicle_id), fromTime, toTime);
-                        }
-                        chromeDriver.Close();
-                        chromeDriver.Dispose();
+                        if (response.IsSuccessStatusCode)
 
-                        SetTelemetryTimer();
-
+                        {
+                            string Obj = await response.Content.ReadAsStringAsync();
+                            DateTime newDateTime = DateTime.Now.AddMinutes(-15);
+                            double time = newDateTime.Minute;
+                            if (time < 15)
+                            {
+                                time = 0;
+                            }
+                            else if (time < 30)
+                            {
+                                time = 15;
+                            }
+                            else if (time < 45)
+                            {
+                                time = 30;
+                            }
+                            else
+                            {
+                                time = 45;
+                            }
+                            DateTime fromTime = ChangeTime(newDateTime, newDateTime.Hour, (int)time, newDateTime.Second, newDateTime.Millisecond);
+                            DateTime toTime = fromTime.AddMinutes(15);
+                            options = new ChromeOptions();
+                            options.AddArgument("disable-infobars");
+                            options.AddArgument("--start-maximized");
+                            options.AddUserProfilePreference("download.default_directory", downloadFolder);
+                            chromeDriver = new ChromeDriver(options);
+                            chromeDriver.Navigate().GoToUrl(portalUrl + "/fleet/main");
+                            chromeDriver.FindElement(By.XPath("//*[@id='username']")).SendKeys(userName);
+                            chromeDriver.FindElement(By.XPath("//*[@id='password']")).SendKeys(password);
+                            chromeDriver.FindElement(By.ClassName("buttonText")).Click();
+                            List<Trucks> list = JsonConvert.DeserializeObject<List<Trucks>>(Obj);
+                            foreach (Trucks truckss in list)
+                            {
+                                DownloadTelemeteryJustNewTab(Convert.ToInt32(truckss.vehicle_id), fromTime, toTime);
+                            }
+                            chromeDriver.Close();
+                            chromeDriver.Dispose();
+                        }
                     }
                 }
             }
+            catch (Exception ex)
+            {
+                chromeDriver?.Dispose();
+                Console.Error.WriteLine(ex);
+            }
+            SetTelemetryTimer();
         }
         public static void DownloadTelemeteryJustNewTab(int vehicleId, DateTime From, DateTime To)
         {

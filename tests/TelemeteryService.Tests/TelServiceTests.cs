@@ -8,6 +8,7 @@ namespace TelemeteryService.Tests
 {
     public class TelServiceTests
     {
+        static string stub = "http://127.0.0.1:5091";
         static string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         static DateTime[] times = Enumerable.Range(0, 12).Select(i => DateTime.Now.AddMinutes(-5 * i)).ToArray();
 
@@ -17,7 +18,7 @@ namespace TelemeteryService.Tests
             File.WriteAllText(Path.Combine(folder, "trucks.json"), "[{\"vehicle_id\":\"1001\"},{\"vehicle_id\":\"1002\"}]");
             File.WriteAllLines(Path.Combine(folder, "telemetry.csv"), new[] { "1001", "1002" }.SelectMany(v => times.Select(t => Row(v, t))));
             new Thread(() => Stub.Program.Main(new[] { "5091", "user", "secret", Path.Combine(folder, "trucks.json"), Path.Combine(folder, "telemetry.csv") })) { IsBackground = true }.Start();
-            TelService.portalUrl = "http://127.0.0.1:5091/tem";
+            TelService.portalUrl = stub + "/tem";
             TelService.userName = "user";
             TelService.password = "secret";
         }
@@ -37,22 +38,22 @@ namespace TelemeteryService.Tests
         static void Sweep(string api, string downloads)
         {
             TelService.aTimer = null;
-            TelService.apiUrl = "http://127.0.0.1:5091" + api;
+            TelService.apiUrl = api;
             TelService.downloadFolder = Path.Combine(folder, downloads);
             Directory.CreateDirectory(TelService.downloadFolder);
             new TelService();
+            for (int i = 0; i < 120 && TelService.aTimer == null; i++)
+            {
+                Thread.Sleep(1000);
+            }
+            Assert.NotNull(TelService.aTimer);
         }
 
         [Fact]
         public void SweepDownloadsEachTrucksRowsOfTheLastFullQuarterHour()
         {
             DateTime start = DateTime.Now;
-            Sweep("/login/gettrucks", "sweep");
-            for (int i = 0; i < 120 && TelService.aTimer == null; i++)
-            {
-                Thread.Sleep(1000);
-            }
-            Assert.NotNull(TelService.aTimer);
+            Sweep(stub + "/login/gettrucks", "sweep");
             foreach (string vehicleId in new[] { "1001", "1002" })
             {
                 string file = Assert.Single(Directory.GetFiles(TelService.downloadFolder, "*" + vehicleId + "*"));
@@ -61,11 +62,14 @@ namespace TelemeteryService.Tests
         }
 
         [Fact]
-        public void FailingApiDownloadsNothingAndArmsNoTimer()
+        public void FailingApiOrPortalDownloadsNothingAndStillArmsTheTimer()
         {
-            Sweep("/login/missing", "failing");
-            Thread.Sleep(5000);
-            Assert.Null(TelService.aTimer);
+            Sweep(stub + "/login/missing", "failing");
+            Sweep("http://127.0.0.1:5092/login/gettrucks", "failing");
+            TelService.portalUrl = stub + "/missing";
+            Sweep(stub + "/login/gettrucks", "failing");
+            TelService.portalUrl = stub + "/tem";
+            Assert.Null(TelService.chromeDriver.SessionId);
             Assert.Empty(Directory.GetFiles(TelService.downloadFolder));
         }
     }
