@@ -64,7 +64,7 @@ namespace TelemeteryService
                         if (response.IsSuccessStatusCode)
 
                         {
-                            string Obj = await response.Content.ReadAsStringAsync();
+                            string json = await response.Content.ReadAsStringAsync();
                             DateTime newDateTime = DateTime.Now.AddMinutes(-15);
                             double time = newDateTime.Minute;
                             if (time < 15)
@@ -94,10 +94,10 @@ namespace TelemeteryService
                             chromeDriver.FindElement(By.XPath("//*[@id='username']")).SendKeys(userName);
                             chromeDriver.FindElement(By.XPath("//*[@id='password']")).SendKeys(password);
                             chromeDriver.FindElement(By.ClassName("buttonText")).Click();
-                            List<Trucks> list = JsonConvert.DeserializeObject<List<Trucks>>(Obj);
-                            foreach (Trucks truckss in list)
+                            List<Trucks> list = JsonConvert.DeserializeObject<List<Trucks>>(json);
+                            foreach (Trucks truck in list)
                             {
-                                DownloadTelemeteryJustNewTab(Convert.ToInt32(truckss.vehicle_id), fromTime, toTime);
+                                DownloadTelemeteryJustNewTab(Convert.ToInt32(truck.vehicle_id), fromTime, toTime);
                             }
                             chromeDriver.Close();
                             chromeDriver.Dispose();
