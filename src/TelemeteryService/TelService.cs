@@ -114,17 +114,14 @@ namespace TelemeteryService
         }
         public static void DownloadTelemeteryJustNewTab(int vehicleId, DateTime From, DateTime To)
         {
-            DateTime From1 = From;
-            DateTime To1 = To;
+            var startDateTime = From.Year + "-" + From.Month.ToString("00") + "-" + From.Day.ToString("00") + "-" + From.Hour.ToString("00") + ":" + From.Minute.ToString("00") + ":00";
 
-            var startDateTime = From1.Year + "-" + From1.Month.ToString("00") + "-" + From1.Day.ToString("00") + "-" + From1.Hour.ToString("00") + ":" + From1.Minute.ToString("00") + ":00";
-
-            var endDateTime = To1.Year + "-" + To1.Month.ToString("00") + "-" + To1.Day.ToString("00") + "-" + To1.Hour.ToString("00") + ":" + To1.Minute.ToString("00") + ":00";
+            var endDateTime = To.Year + "-" + To.Month.ToString("00") + "-" + To.Day.ToString("00") + "-" + To.Hour.ToString("00") + ":" + To.Minute.ToString("00") + ":00";
          
             ((IJavaScriptExecutor)chromeDriver).ExecuteScript("window.open();");
 
             chromeDriver.SwitchTo().Window(chromeDriver.WindowHandles.Last());
-            string url = portalUrl + "/telemetryDownload?vehicleId=" + vehicleId + "&startTime=" + startDateTime + "&endTime=" + endDateTime + "";
+            string url = portalUrl + "/telemetryDownload?vehicleId=" + vehicleId + "&startTime=" + startDateTime + "&endTime=" + endDateTime;
             Thread.Sleep(1000);
             chromeDriver.Navigate().GoToUrl(url);
             Thread.Sleep(1000);
