@@ -66,7 +66,7 @@ namespace TelemeteryService
                         {
                             string json = await response.Content.ReadAsStringAsync();
                             DateTime newDateTime = DateTime.Now.AddMinutes(-15);
-                            double time = newDateTime.Minute;
+                            int time = newDateTime.Minute;
                             if (time < 15)
                             {
                                 time = 0;
@@ -83,7 +83,7 @@ namespace TelemeteryService
                             {
                                 time = 45;
                             }
-                            DateTime fromTime = ChangeTime(newDateTime, newDateTime.Hour, (int)time, newDateTime.Second, newDateTime.Millisecond);
+                            DateTime fromTime = ChangeTime(newDateTime, newDateTime.Hour, time, newDateTime.Second, newDateTime.Millisecond);
                             DateTime toTime = fromTime.AddMinutes(15);
                             options = new ChromeOptions();
                             options.AddArgument("disable-infobars");
@@ -118,7 +118,7 @@ namespace TelemeteryService
 
             var endDateTime = To.Year + "-" + To.Month.ToString("00") + "-" + To.Day.ToString("00") + "-" + To.Hour.ToString("00") + ":" + To.Minute.ToString("00") + ":00";
          
-            ((IJavaScriptExecutor)chromeDriver).ExecuteScript("window.open();");
+            chromeDriver.ExecuteScript("window.open();");
 
             chromeDriver.SwitchTo().Window(chromeDriver.WindowHandles.Last());
             string url = portalUrl + "/telemetryDownload?vehicleId=" + vehicleId + "&startTime=" + startDateTime + "&endTime=" + endDateTime;
